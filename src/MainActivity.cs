@@ -61,11 +61,12 @@ namespace ScrExtDroid
                     int port = Int32.Parse(t[1]);
                     RunOnUiThread(() => { Toast.MakeText(this, "Connecting...", ToastLength.Short).Show(); });
                     var r = sock.BeginConnect(t[0], port, null, null);
-                    // BeginConnect is never ended, so a 2000 ms wait that times out only raises
-                    // TimeoutException here; the pending connect is left as it is.
+                    // A 2000 ms wait that times out raises TimeoutException, leaving the pending
+                    // connect as it is; a completed connect is ended, so a refused one raises here.
                     r.AsyncWaitHandle.WaitOne(2000, true);
                     if (!r.IsCompleted)
                         throw new TimeoutException("Time out");
+                    sock.EndConnect(r);
 
                     RunOnUiThread(() => { Toast.MakeText(this, "Connected", ToastLength.Short).Show(); });
                     // The address is saved only once the connect completes, so the next prompt
