@@ -40,8 +40,8 @@ namespace Android.Graphics
 
 namespace Android.Views
 {
-    public enum WindowFeatures { NoTitle = 1 }
-    [Flags] public enum WindowManagerFlags { KeepScreenOn = 128 }
+    public enum WindowFeatures { NoTitle }
+    public enum WindowManagerFlags { KeepScreenOn }
 
     public class Window
     {
@@ -58,7 +58,7 @@ namespace Android.Views
 
 namespace Android.Widget
 {
-    public enum ToastLength { Short, Long }
+    public enum ToastLength { Short }
 
     public class EditText(Content.Context context) : Views.View(context)
     {
