@@ -96,6 +96,7 @@ namespace ScrExtDroid
                         System.Threading.Thread.Sleep(1000);
                         StartDisplay(true);
                     });
+                    sock.Close();
                     return;
                 }
                 // 连接时发送一个字节以表明
@@ -138,6 +139,8 @@ namespace ScrExtDroid
                 {
                     RunOnUiThread(() =>
                     {
+                        if (!_isRunning)
+                            return;
                         Toast.MakeText(this, "Lost Connection:" + exc.Message, ToastLength.Short).Show();
 
                         if (askAgainOnFail)
@@ -222,6 +225,7 @@ namespace ScrExtDroid
 
             public void DrawBitmap(Bitmap bmp)
             {
+                _bmp?.Dispose();
                 _bmp = bmp;
                 Invalidate();
             }

@@ -81,7 +81,6 @@ public sealed class JobTests : IDisposable
         }
     }
 
-    // Over 81920 bytes, so that ReadFrame assembles it from pieces.
     private static byte[] Png(SKColor color)
     {
         using var image = new SKBitmap(300, 400);
@@ -104,17 +103,17 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void Connect_SendsOneByteSavesAddressAndMirrorsFramesInTurn()
     {
+        byte[] large = Png(SKColors.Red), blue = Png(SKColors.Blue);
         var pc = Connect(saved: false);
         var link = Accept(pc);
         Wait("Connected");
         Send(link, [1, 2, 3]); // not an image: the screen stays blank and the stream goes on
         Until(() => Screen() == SKColors.Black);
         Assert.Equal(Address(pc), Saved);
-        var large = Png(SKColors.Red);
         Assert.True(large.Length > 81920);
         Send(link, large);
         Until(() => Screen() == SKColors.Red);
-        Send(link, Png(SKColors.Blue));
+        Send(link, blue);
         Until(() => Screen() == SKColors.Blue);
         Assert.Equal(0, link.Socket.Available);
         Assert.Equal(1, Count("Connecting..."));
@@ -146,25 +145,33 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void LostConnection_RetriesOnceUnlessAFrameCame_ThenAsksAgain()
     {
+        var red = Png(SKColors.Red);
         var pc = Connect();
         Accept(pc).Dispose();
         using (var link = Accept(pc))
-            Send(link, Png(SKColors.Red));
+            Send(link, red);
         Accept(pc).Dispose();
         Wait("Connect: ", 2);
         Assert.Equal(3, Count("Lost Connection:"));
     }
 
     [Fact]
-    public void Leaving_ClosesStreamAfterNextFrame_ReturningAsksAgain()
+    public void Leaving_ClosesStreamAfterNextFrameOrReadTimeout_ReturningAsksAgain()
     {
-        var link = Accept(Connect());
+        var red = Png(SKColors.Red);
+        var pc = Connect();
+        var link = Accept(pc);
         Type("leave");
         Thread.Sleep(300);
-        Send(link, Png(SKColors.Red));
+        Send(link, red);
         Assert.Equal(0, link.Read(new byte[1]));
         Type("back");
-        Wait("Connect: ", 2);
+        Type("");
+        link = Accept(pc);
+        Type("leave");
+        Assert.Equal(0, link.Read(new byte[1])); // no frame: the read times out
+        Type("back");
+        Wait("Connect: ", 3);
         Assert.Equal(0, Count("Lost Connection:"));
     }
 }
