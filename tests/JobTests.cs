@@ -164,6 +164,7 @@ public sealed class JobTests : IDisposable
         Type("leave");
         Thread.Sleep(300);
         Send(link, red);
+        link.ReadTimeout = 700;
         Assert.Equal(0, link.Read(new byte[1]));
         Type("back");
         Type("");
