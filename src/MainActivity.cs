@@ -118,8 +118,7 @@ namespace ScrExtDroid
                             RunOnUiThread(() => Finish());
                             break;
                         }
-                        var stream = ReadFrame(reader, size);
-                        var bm = BitmapFactory.DecodeStream(stream);
+                        var bm = BitmapFactory.DecodeStream(ReadFrame(reader, size));
 
                         RunOnUiThread(() =>
                         {
