@@ -6,8 +6,8 @@ using ScrExtDroid;
 using SkiaSharp;
 using Xunit;
 
-// Each job, run on the stand-in device as a person would, with the PC played here.
-public sealed class JobTests : IDisposable
+// Each use, run on the stand-in device as a person would, with the PC played here.
+public sealed class AppTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
     private readonly StringWriter _out = new();
